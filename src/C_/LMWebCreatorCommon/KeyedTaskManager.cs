@@ -50,28 +50,31 @@ namespace LMWebCreatorCommon
             Interlocked.Increment(ref _queued);
             RaiseCountsChanged();
 
-            Task.Run(() => RunAsync(id, work));
+            // The id's turn is taken here, in the order of the calls.
+            var entry = _locks.GetOrAdd(id, _ => new Entry());
+            Interlocked.Increment(ref entry.RefCount);
+            var turn = entry.Gate.WaitAsync(_cts.Token);
+
+            Task.Run(() => RunAsync(id, entry, turn, work));
         }
 
-        private async Task RunAsync(string id, Func<CancellationToken, Task> work)
+        private async Task RunAsync(string id, Entry entry, Task turn, Func<CancellationToken, Task> work)
         {
-            Entry entry = null;
             bool globalGateTaken = false;
+            bool started = false;
 
             try
             {
-                if (_globalGate != null)
-                {
-                    await _globalGate.WaitAsync(_cts.Token).ConfigureAwait(false);
-                    globalGateTaken = true;
-                }
-
-                entry = _locks.GetOrAdd(id, _ => new Entry());
-                Interlocked.Increment(ref entry.RefCount);
-
-                await entry.Gate.WaitAsync(_cts.Token).ConfigureAwait(false);
+                await turn.ConfigureAwait(false);
                 try
                 {
+                    if (_globalGate != null)
+                    {
+                        await _globalGate.WaitAsync(_cts.Token).ConfigureAwait(false);
+                        globalGateTaken = true;
+                    }
+
+                    started = true;
                     Interlocked.Decrement(ref _queued);
                     Interlocked.Increment(ref _running);
                     RaiseCountsChanged();
@@ -81,8 +84,11 @@ namespace LMWebCreatorCommon
                 finally
                 {
                     entry.Gate.Release();
-                    Interlocked.Decrement(ref _running);
-                    RaiseCountsChanged();
+                    if (started)
+                    {
+                        Interlocked.Decrement(ref _running);
+                        RaiseCountsChanged();
+                    }
                 }
             }
             catch (OperationCanceledException) when (_cts.IsCancellationRequested)
@@ -91,7 +97,14 @@ namespace LMWebCreatorCommon
             }
             finally
             {
-                if (entry != null && Interlocked.Decrement(ref entry.RefCount) == 0)
+                // Work cancelled before its start leaves the queue too.
+                if (!started)
+                {
+                    Interlocked.Decrement(ref _queued);
+                    RaiseCountsChanged();
+                }
+
+                if (Interlocked.Decrement(ref entry.RefCount) == 0)
                     _locks.TryRemove(id, out _);
 
                 if (globalGateTaken)
