@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 public class ButExtender
@@ -49,7 +48,7 @@ public class ButExtender
         else        
             e.Graphics.DrawImage(_but.ImageList.Images[_but.ImageIndex], 2, 2);
 
-        if (GetFocus() == _but.Handle)
+        if (_but.Focused)
             e.Graphics.DrawRectangle(SystemPens.ControlDark, 1, 1, 19, 19);
 
     }
@@ -63,8 +62,5 @@ public class ButExtender
     {
         _mouseover = false; _but.Invalidate();
     }
-
-    [DllImport("user32.dll", EntryPoint = "GetFocus")]
-    static extern IntPtr GetFocus();
 
 }
