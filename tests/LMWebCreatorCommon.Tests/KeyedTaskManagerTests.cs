@@ -92,6 +92,22 @@ public class KeyedTaskManagerTests
     }
 
     [Fact]
+    public void A_busy_change_held_back_by_the_debounce_is_raised_after_the_interval()
+    {
+        var release = new TaskCompletionSource<bool>();
+        var running = new ManualResetEventSlim();
+        using (var manager = new KeyedTaskManager(null, 300))
+        {
+            manager.CountsChanged += (s, e) => { if (manager.Running == 1) running.Set(); };
+            manager.Enqueue("page", token => release.Task);
+
+            // 1/0 is raised at once; the start (0/1) comes within the interval and nothing follows it.
+            Assert.True(running.Wait(5000));
+            release.SetResult(true);
+        }
+    }
+
+    [Fact]
     public void StopAndCancel_cancels_running_and_queued_work_and_refuses_more()
     {
         int cancelled = 0;

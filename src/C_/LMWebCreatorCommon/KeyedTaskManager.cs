@@ -16,6 +16,7 @@ namespace LMWebCreatorCommon
         private readonly int _countsChangedMinIntervalMs;
         private long _lastCountsChangedTicks;
         private int _countsChangedPending;
+        private int _countsChangedFlushScheduled;
 
         private int _queued;
         private int _running;
@@ -51,8 +52,12 @@ namespace LMWebCreatorCommon
             RaiseCountsChanged();
 
             // The id's turn is taken here, in the order of the calls.
-            var entry = _locks.GetOrAdd(id, _ => new Entry());
-            Interlocked.Increment(ref entry.RefCount);
+            Entry entry;
+            lock (_locks)
+            {
+                entry = _locks.GetOrAdd(id, _ => new Entry());
+                Interlocked.Increment(ref entry.RefCount);
+            }
             var turn = entry.Gate.WaitAsync(_cts.Token);
 
             Task.Run(() => RunAsync(id, entry, turn, work));
@@ -104,8 +109,11 @@ namespace LMWebCreatorCommon
                     RaiseCountsChanged();
                 }
 
-                if (Interlocked.Decrement(ref entry.RefCount) == 0)
-                    _locks.TryRemove(id, out _);
+                lock (_locks)
+                {
+                    if (Interlocked.Decrement(ref entry.RefCount) == 0)
+                        _locks.TryRemove(id, out _);
+                }
 
                 if (globalGateTaken)
                     _globalGate.Release();
@@ -149,7 +157,17 @@ namespace LMWebCreatorCommon
             var lastTicks = Interlocked.Read(ref _lastCountsChangedTicks);
 
             if (lastTicks != 0 && (nowTicks - lastTicks) / TimeSpan.TicksPerMillisecond < _countsChangedMinIntervalMs)
+            {
+                // The pending update is raised once the interval has passed.
+                var wait = TimeSpan.FromTicks(lastTicks + _countsChangedMinIntervalMs * TimeSpan.TicksPerMillisecond - nowTicks);
+                if (Interlocked.Exchange(ref _countsChangedFlushScheduled, 1) == 0)
+                    Task.Delay(wait).ContinueWith(_ =>
+                    {
+                        Interlocked.Exchange(ref _countsChangedFlushScheduled, 0);
+                        if (Volatile.Read(ref _countsChangedPending) == 1) RaiseCountsChanged();
+                    });
                 return;
+            }
 
             if (Interlocked.CompareExchange(ref _lastCountsChangedTicks, nowTicks, lastTicks) != lastTicks)
                 return;
