@@ -79,12 +79,12 @@ namespace LMWebCreatorCommon
                 }
 
                 // Écrire en UTF-8 précédé du BOM
-                byte[] utf8WithoutBom = new byte[] { 0xEF, 0xBB, 0xBF };
+                byte[] utf8Bom = new byte[] { 0xEF, 0xBB, 0xBF };
                 byte[] contentBytes = Encoding.UTF8.GetBytes(sb.ToString());
                 
                 using (var fs = new FileStream(resourcesFileName, FileMode.Create, FileAccess.Write))
                 {
-                    fs.Write(utf8WithoutBom, 0, utf8WithoutBom.Length);
+                    fs.Write(utf8Bom, 0, utf8Bom.Length);
                     fs.Write(contentBytes, 0, contentBytes.Length);
                 }
             }
