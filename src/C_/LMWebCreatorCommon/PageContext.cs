@@ -19,10 +19,8 @@ namespace LMWebCreatorCommon
             Kernel = (LMHypKernelWrp11.CLMKernel)kernel;
             Project = new LMHypAppWRP11.CLMProject();
 
-            LMHypAppWRP11.CLMProject clmpro = Project;
             string t;
-            object voidProp = Kernel;
-            clmpro.SetKernel(ref voidProp);
+            Project.SetKernel(ref kernel);
 
             Document = document;
             this.betaSuffix = betaSuffix;
