@@ -70,15 +70,15 @@ namespace LMWebCreatorCommon
                switch(control.GetType().FullName)
                 {
                     case "System.Windows.Forms.PropertyGrid":
-                        control.Font = new Font(strEditFont, GetEditFontSize(strEditFontRef, strEditFont, iEditFontSizeRef), FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+                        control.Font = new Font(strEditFont, GetEditFontSize(strEditFontRef, strEditFont, iEditFontSizeRef), FontStyle.Regular, GraphicsUnit.Point, 0);
                         break;
                     case "System.Windows.Forms.TextBox":
-                        control.Font = new Font(strEditFont, GetEditFontSize(strEditFontRef, strEditFont, iEditFontSizeRef), FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+                        control.Font = new Font(strEditFont, GetEditFontSize(strEditFontRef, strEditFont, iEditFontSizeRef), FontStyle.Regular, GraphicsUnit.Point, 0);
                         break;
                     case "System.Windows.Forms.Button":
                         if (control.Width == 22 && control.Height == 22) 
                         {
-                             ButExtender extender = new ButExtender(control as Button);
+                             new ButExtender(control as Button);
                         }     
                         break;
                     default:
